@@ -36,6 +36,9 @@ internal static class Desktop {
     /// run; either way the process exit code becomes 1.
     /// </summary>
     static void Fail(Exception e) { if (test) File.WriteAllText("smoke.txt", e.ToString()); else MessageBox.Show(e.Message, "E-qaimə"); Environment.ExitCode = 1; }
+    // A method, not a lambda: Mono loads every field type of the class that caches the lambdas, and
+    // Run's cached WebView2 handlers are fields there, before this handler could be installed.
+    static Assembly Resolve(object o, ResolveEventArgs e) { var n = new AssemblyName(e.Name).Name; return n == "Microsoft.Web.WebView2.Core" || n == "Microsoft.Web.WebView2.WinForms" ? Assembly.Load(Read(n)) : null; }
     [STAThread] static void Main(string[] args) {
         // Smoke mode is chosen only when "--smoke" is the one and only argument; any extra
         // argument gives the normal interactive window.
@@ -45,7 +48,7 @@ internal static class Desktop {
             // Requests for the two WebView2 assemblies are answered from resources named by their
             // simple name; every other failed lookup returns null, so normal resolution failure
             // applies.
-            AppDomain.CurrentDomain.AssemblyResolve += (o, e) => { var n = new AssemblyName(e.Name).Name; return n == "Microsoft.Web.WebView2.Core" || n == "Microsoft.Web.WebView2.WinForms" ? Assembly.Load(Read(n)) : null; };
+            AppDomain.CurrentDomain.AssemblyResolve += Resolve;
             Directory.CreateDirectory(root);
             var l = Path.Combine(root, "WebView2Loader.dll"); var raw = Read("loader");
             // The loader is rewritten only when the file is missing or its bytes differ from the
