@@ -59,7 +59,7 @@ namespace Microsoft.Web.WebView2.Core {
             await Call("Page.addScriptToEvaluateOnNewDocument", new { source = "(window.chrome=window.chrome||{}).webview=Object.assign(new EventTarget(),{postMessage:m=>webviewPost(JSON.stringify(m))})" });
         }
         // One send at a time; the answer comes back through Receive.
-        async Task<D> Call(string method, object args = null) {
+        internal async Task<D> Call(string method, object args = null) {
             var t = new TaskCompletionSource<D>(); calls[++last] = t;
             var b = Encoding.UTF8.GetBytes(Json.Serialize(new { id = last, method, @params = args ?? new object() }));
             await sending.WaitAsync();
@@ -128,6 +128,8 @@ namespace Microsoft.Web.WebView2.WinForms {
             string page = null;
             while (page == null) page = ((object[])CoreWebView2.Json.DeserializeObject(await new WebClient { Proxy = null }.DownloadStringTaskAsync("http://127.0.0.1:" + lines[0] + "/json/list"))).Cast<D>().Where(t => (string)t["type"] == "page").Select(t => (string)t["webSocketDebuggerUrl"]).FirstOrDefault();
             var core = new CoreWebView2(); await core.Start(new Uri(page)); CoreWebView2 = core;
+            // The page comes back over the form whenever the form is activated, such as after a Save dialog.
+            FindForm().Activated += (o, e) => core.Call("Page.bringToFront");
         }
         protected override void Dispose(bool disposing) { if (chromium != null && !chromium.HasExited) chromium.Kill(); base.Dispose(disposing); }
     }
