@@ -1,6 +1,5 @@
 #!/bin/bash
-# Builds the program and runs its smoke mode twice (the profile keeps its storage between runs), each in a scratch
-# folder holding a copy of tests/qa-input.xlsx; passes when every check of the script passed and qa-output.zip holds the invoice.
+# Builds, then runs the smoke mode twice (its profile keeps its storage) in scratch folders holding tests/qa-input.xlsx.
 set -e
 cd "$(dirname "$0")/.."
 dotnet build src -nologo -v q
