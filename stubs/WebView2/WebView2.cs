@@ -123,10 +123,10 @@ namespace Microsoft.Web.WebView2.WinForms {
             var port = Path.Combine(environment.Data, "DevToolsActivePort"); File.Delete(port);
             var r = RectangleToScreen(ClientRectangle);
             chromium = Process.Start(new ProcessStartInfo(environment.Browser, "--app=data:, --test-type --remote-debugging-port=0 --user-data-dir=\"" + environment.Data + "\" --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync " + (FindForm().Opacity == 0 ? "--headless" : "--window-position=" + r.X + "," + r.Y + " --window-size=" + r.Width + "," + r.Height)) { UseShellExecute = false });
-            string[] lines = null;
+            string[] lines;
             while ((lines = File.Exists(port) ? File.ReadAllLines(port) : null) == null || lines.Length < 2) { if (chromium.HasExited) throw new InvalidOperationException("Chromium exited with code " + chromium.ExitCode + "."); await Task.Delay(100); }
-            string page = null;
-            while (page == null) page = ((object[])CoreWebView2.Json.DeserializeObject(await new WebClient { Proxy = null }.DownloadStringTaskAsync("http://127.0.0.1:" + lines[0] + "/json/list"))).Cast<D>().Where(t => (string)t["type"] == "page").Select(t => (string)t["webSocketDebuggerUrl"]).FirstOrDefault();
+            string page;
+            while ((page = ((object[])CoreWebView2.Json.DeserializeObject(await new WebClient { Proxy = null }.DownloadStringTaskAsync("http://127.0.0.1:" + lines[0] + "/json/list"))).Cast<D>().Where(t => (string)t["type"] == "page").Select(t => (string)t["webSocketDebuggerUrl"]).FirstOrDefault()) == null) await Task.Delay(100);
             var core = new CoreWebView2(); await core.Start(new Uri(page)); CoreWebView2 = core;
             // The page comes back over the form whenever the form is activated, such as after a Save dialog.
             FindForm().Activated += (o, e) => core.Call("Page.bringToFront");
