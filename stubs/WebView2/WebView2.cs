@@ -131,6 +131,7 @@ namespace Microsoft.Web.WebView2.WinForms {
             // The page comes back over the form whenever the form is activated, such as after a Save dialog.
             FindForm().Activated += (o, e) => core.Call("Page.bringToFront");
         }
-        protected override void Dispose(bool disposing) { if (chromium != null && !chromium.HasExited) chromium.Kill(); base.Dispose(disposing); }
+        // Chromium is asked to close, so that it writes the page's storage out; killed only if it does not.
+        protected override void Dispose(bool disposing) { if (chromium != null && !chromium.HasExited) { CoreWebView2?.Call("Browser.close"); if (!chromium.WaitForExit(5000)) chromium.Kill(); } base.Dispose(disposing); }
     }
 }
